@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Stubs;
+using Xunit;
+
+namespace PelnoBex.Tests
+{
+    // One class, so that no two tests run at once: the stand-in readers are paired with one shared phone.
+    public class BluetoothControllerTests
+    {
+        private const int Timeout = 5000;
+
+        [Fact]
+        public async Task GetPairedDevicesListsReadersByNameOrAddress()
+        {
+            using (new BarcodeReader("OPN2001", "(00:11:22:00:00:01)"))
+            using (new BarcodeReader("Scanfob 2006", "(00:11:22:00:00:02)"))
+            using (new BarcodeReader("Reader", "(00:12:6A:00:00:03)"))
+            using (new BarcodeReader("Headset", "(00:11:22:00:00:04)"))
+            {
+                var controller = new BluetoothController();
+                var devices = await controller.GetPairedDevices();
+                Assert.Equal(new[] { "OPN2001", "Scanfob 2006", "Reader" }, devices.Select(d => d.DisplayName));
+
+                Phone.BluetoothOn = false;
+                try
+                {
+                    var error = await Assert.ThrowsAsync<InvalidOperationException>(() => controller.GetPairedDevices());
+                    Assert.Equal("Bluetooth is off.", error.Message);
+                }
+                finally
+                {
+                    Phone.BluetoothOn = true;
+                }
+            }
+        }
+
+        [Fact]
+        public async Task ConnectToDeviceOpensTheLinkInCommandMode()
+        {
+            Assert.False(new BluetoothController().ConnectToDevice(null));
+            using (NewReader())
+            {
+                var controller = await Connect();
+                controller.DisconnectFromDevice();
+            }
+        }
+
+        [Fact]
+        public async Task OnBarcodeReceivedRaisesEachBarcode()
+        {
+            using (var reader = NewReader())
+            {
+                var controller = await Connect();
+                var barcodes = new BlockingCollection<string>();
+                controller.OnBarcodeReceived += (sender, e) => barcodes.Add(e.Barcode);
+
+                reader.Scan("4006381333931");
+                Assert.Equal("4006381333931\r", Take(barcodes));
+                reader.Scan("12345");
+                Assert.Equal("12345\r", Take(barcodes));
+                controller.DisconnectFromDevice();
+            }
+        }
+
+        [Fact]
+        public async Task SendCommandReportsAckWithDataOrNak()
+        {
+            using (var reader = NewReader())
+            {
+                reader.Commands["Z1"] = "V1.0";
+                var controller = await Connect();
+                var statuses = Statuses(controller);
+
+                controller.SendCommand("Z1");
+                var status = Take(statuses);
+                Assert.True(status.Status);
+                Assert.Equal("Z1", status.Command);
+                Assert.Equal("V1.0", status.ReturnedData);
+
+                controller.SendCommand("QQ");
+                status = Take(statuses);
+                Assert.False(status.Status);
+                Assert.Equal("QQ", status.Command);
+
+                controller.SendCommand("");
+                Assert.False(statuses.TryTake(out status, 500));
+                controller.DisconnectFromDevice();
+            }
+        }
+
+        [Fact]
+        public async Task DisconnectFromDeviceClosesTheLink()
+        {
+            using (NewReader())
+            {
+                var controller = await Connect();
+                var statuses = Statuses(controller);
+
+                controller.DisconnectFromDevice();
+                Assert.False(controller.IsConnected());
+                controller.SendCommand("WC");
+                CommandStatusEventArgs status;
+                Assert.False(statuses.TryTake(out status, 500));
+            }
+        }
+
+        private static BarcodeReader NewReader()
+        {
+            return new BarcodeReader("OPN2001", "(00:12:6A:00:00:01)");
+        }
+
+        // Connects as an app would, then waits for a command's status, so that the reply to the command-mode
+        // request has been read before a test scans or disconnects.
+        private static async Task<BluetoothController> Connect()
+        {
+            var controller = new BluetoothController();
+            var devices = await controller.GetPairedDevices();
+            Assert.True(controller.ConnectToDevice(devices.Single()));
+            Assert.True(SpinWait.SpinUntil(controller.IsConnected, Timeout));
+            var statuses = new BlockingCollection<CommandStatusEventArgs>();
+            EventHandler<CommandStatusEventArgs> handler = (sender, e) => statuses.Add(e);
+            controller.OnCommandStatusReceived += handler;
+            controller.SendCommand("WC");
+            Assert.True(Take(statuses).Status);
+            controller.OnCommandStatusReceived -= handler;
+            return controller;
+        }
+
+        private static BlockingCollection<CommandStatusEventArgs> Statuses(BluetoothController controller)
+        {
+            var statuses = new BlockingCollection<CommandStatusEventArgs>();
+            controller.OnCommandStatusReceived += (sender, e) => statuses.Add(e);
+            return statuses;
+        }
+
+        private static T Take<T>(BlockingCollection<T> events)
+        {
+            T item;
+            Assert.True(events.TryTake(out item, Timeout), "no event came");
+            return item;
+        }
+    }
+}
