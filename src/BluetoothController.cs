@@ -138,18 +138,15 @@ namespace PelnoBex
 
                         // Build the command string.  First char is the escape key, middle represents the data, and last is the carriage return
                         buf[0] = 27;
-                        // The count is command.Length in characters, so any character that encodes
-                        // to more than one UTF-8 byte is cut short.
-                        Buffer.BlockCopy(Encoding.UTF8.GetBytes(command), 0, buf, 1, command.Length);
-                        // The whole 256-byte buffer is written, so bytes past the carriage return
-                        // come from zeros or from earlier, longer commands.
-                        buf[command.Length + 1] = 13;
+                        byte[] bytes = Encoding.UTF8.GetBytes(command);
+                        Buffer.BlockCopy(bytes, 0, buf, 1, bytes.Length);
+                        buf[bytes.Length + 1] = 13;
                         // This flag keeps one command in flight; the next is not sent until the
                         // reader has answered the current one.
                         _sending = true;
 
                         // Send the command
-                        await _socket.OutputStream.WriteAsync(buf.AsBuffer());
+                        await _socket.OutputStream.WriteAsync(buf.AsBuffer(0, bytes.Length + 2));
                     }
                     // A 100 ms poll sets how fast queued commands go out, and it also keeps this
                     // loop from spinning while idle.
@@ -211,18 +208,16 @@ namespace PelnoBex
                                 status = _barcode.ToString() + Encoding.UTF8.GetString(_data, 0, (int)rd.Length - 1);
                             else
                                 status = _barcode.ToString();
-                            // With no handler attached, _sending stays true and the command stays
-                            // queued, so commands stop being sent and replies keep piling up in
-                            // _barcode.
+                            string command = _commandQueue.Dequeue();
                             if (OnCommandStatusReceived != null)
                             {
                                 if (_data[rd.Length - 1] == 6)
-                                    OnCommandStatusReceived(this, new CommandStatusEventArgs(true, _commandQueue.Dequeue(), status));
+                                    OnCommandStatusReceived(this, new CommandStatusEventArgs(true, command, status));
                                 else
-                                    OnCommandStatusReceived(this, new CommandStatusEventArgs(false, _commandQueue.Dequeue(), status));
-                                _sending = false;
-                                _barcode.Clear();
+                                    OnCommandStatusReceived(this, new CommandStatusEventArgs(false, command, status));
                             }
+                            _sending = false;
+                            _barcode.Clear();
                         }
                         else
                         {

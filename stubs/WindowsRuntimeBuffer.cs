@@ -23,6 +23,11 @@ namespace System.Runtime.InteropServices.WindowsRuntime
         {
             return new WindowsRuntimeBuffer(source, 0, source.Length);
         }
+
+        public static IBuffer AsBuffer(this byte[] source, int offset, int length)
+        {
+            return new WindowsRuntimeBuffer(source, offset, length);
+        }
     }
 
     internal sealed class WindowsRuntimeBuffer : IBuffer

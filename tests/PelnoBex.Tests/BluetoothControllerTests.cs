@@ -93,6 +93,40 @@ namespace PelnoBex.Tests
         }
 
         [Fact]
+        public async Task CommandWithoutStatusHandlerStillEnds()
+        {
+            using (var reader = NewReader())
+            {
+                var controller = await Connect();
+                var barcodes = new BlockingCollection<string>();
+                controller.OnBarcodeReceived += (sender, e) => barcodes.Add(e.Barcode);
+
+                controller.SendCommand("WC");
+                // Time for the write loop (a 100 ms poll) to send the command and for its ACK to be read,
+                // so that the ACK and the barcode don't arrive in one read.
+                Thread.Sleep(500);
+                reader.Scan("12345");
+                Assert.Equal("12345\r", Take(barcodes));
+                controller.DisconnectFromDevice();
+            }
+        }
+
+        [Fact]
+        public async Task SendCommandFramesCharactersOfSeveralBytes()
+        {
+            using (var reader = NewReader())
+            {
+                reader.Commands["Zé"] = "";
+                var controller = await Connect();
+                var statuses = Statuses(controller);
+
+                controller.SendCommand("Zé");
+                Assert.True(Take(statuses).Status);
+                controller.DisconnectFromDevice();
+            }
+        }
+
+        [Fact]
         public async Task DisconnectFromDeviceClosesTheLink()
         {
             using (NewReader())
