@@ -55,8 +55,7 @@ namespace PelnoBex.Tests
             using (var reader = NewReader())
             {
                 var controller = await Connect();
-                var barcodes = new BlockingCollection<string>();
-                controller.OnBarcodeReceived += (sender, e) => barcodes.Add(e.Barcode);
+                var barcodes = Barcodes(controller);
 
                 reader.Scan("4006381333931");
                 Assert.Equal("4006381333931\r", Take(barcodes));
@@ -98,8 +97,7 @@ namespace PelnoBex.Tests
             using (var reader = NewReader())
             {
                 var controller = await Connect();
-                var barcodes = new BlockingCollection<string>();
-                controller.OnBarcodeReceived += (sender, e) => barcodes.Add(e.Barcode);
+                var barcodes = Barcodes(controller);
 
                 controller.SendCommand("WC");
                 // Time for the write loop (a 100 ms poll) to send the command and for its ACK to be read,
@@ -162,6 +160,13 @@ namespace PelnoBex.Tests
             Assert.True(Take(statuses).Status);
             controller.OnCommandStatusReceived -= handler;
             return controller;
+        }
+
+        private static BlockingCollection<string> Barcodes(BluetoothController controller)
+        {
+            var barcodes = new BlockingCollection<string>();
+            controller.OnBarcodeReceived += (sender, e) => barcodes.Add(e.Barcode);
+            return barcodes;
         }
 
         private static BlockingCollection<CommandStatusEventArgs> Statuses(BluetoothController controller)
