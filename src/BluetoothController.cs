@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text;
 using System.Threading;
@@ -111,7 +112,7 @@ namespace PelnoBex
         {
             // Returning true means only that the read loop was queued; the connection is made
             // later, and a connect failure does not reach this caller.
-            if (pdi != null)
+            if (pdi != null && !_connected)
                 return ThreadPool.QueueUserWorkItem(ReadThread, pdi);
             else return false;
         }
@@ -134,7 +135,9 @@ namespace PelnoBex
                     {
                         // Peek leaves the command at the head of the queue; the read loop dequeues
                         // it when ACK or NAK arrives, and this pairs each reply with its command.
-                        string command = _commandQueue.Peek();
+                        string command;
+                        lock (_queueLock)
+                            command = _commandQueue.Peek();
 
                         // Build the command string.  First char is the escape key, middle represents the data, and last is the carriage return
                         buf[0] = 27;
@@ -152,7 +155,12 @@ namespace PelnoBex
                     // loop from spinning while idle.
                     Thread.Sleep(100);
                 }
-                catch (Exception) { break; }
+                catch (Exception)
+                {
+                    // A failed write ends the link as well as this loop.
+                    DisconnectFromDevice();
+                    break;
+                }
             }
         }
 
@@ -171,16 +179,25 @@ namespace PelnoBex
             PairedDevice pairedDevice = o as PairedDevice;
             // This GUID is the standard Serial Port Profile service, which gives the RFCOMM serial
             // link to the reader.
-            await _socket.ConnectAsync(pairedDevice.PeerInfo.HostName, "{00001101-0000-1000-8000-00805F9B34FB}");
-            // This is set only after the connect succeeds; SendCommand drops any commands made
-            // before this point.
-            _connected = true;
+            try
+            {
+                await _socket.ConnectAsync(pairedDevice.PeerInfo.HostName, "{00001101-0000-1000-8000-00805F9B34FB}");
+                // This is set only after the connect succeeds; SendCommand drops any commands made
+                // before this point.
+                _connected = true;
 
-            // Activate command mode by default
-            await _socket.OutputStream.WriteAsync(new byte[] { 27, (byte)'W', (byte)'C', 13 }.AsBuffer());
-            // One byte of the reply to the command-mode request is read and thrown away, so it
-            // does not show up as a barcode.
-            await _socket.InputStream.ReadAsync(_data.AsBuffer(), 1, InputStreamOptions.Partial);
+                // Activate command mode by default
+                await _socket.OutputStream.WriteAsync(new byte[] { 27, (byte)'W', (byte)'C', 13 }.AsBuffer());
+                // One byte of the reply to the command-mode request is read and thrown away, so it
+                // does not show up as a barcode.
+                await _socket.InputStream.ReadAsync(_data.AsBuffer(), 1, InputStreamOptions.Partial);
+            }
+            catch (Exception)
+            {
+                // A failed connect, or a link lost before command mode is set, leaves the library disconnected.
+                DisconnectFromDevice();
+                return;
+            }
 
             // The write loop starts only after the link is up and command mode is set, because it
             // runs only while _connected is true.
@@ -193,6 +210,9 @@ namespace PelnoBex
                     // With Partial the read returns whatever has arrived, so one barcode or reply
                     // can be split over several reads or share a read with other data.
                     IBuffer rd = await _socket.InputStream.ReadAsync(_data.AsBuffer(), (uint)_data.Length, InputStreamOptions.Partial);
+                    // A read of no bytes means the reader closed the link.
+                    if (rd.Length == 0)
+                        throw new EndOfStreamException();
 
                     // If a command was sent, the barcode reader answers with ACK or NAK once the command is processed;
                     // anything that came before that should equate to a Status string
@@ -208,7 +228,9 @@ namespace PelnoBex
                                 status = _barcode.ToString() + Encoding.UTF8.GetString(_data, 0, (int)rd.Length - 1);
                             else
                                 status = _barcode.ToString();
-                            string command = _commandQueue.Dequeue();
+                            string command;
+                            lock (_queueLock)
+                                command = _commandQueue.Dequeue();
                             if (OnCommandStatusReceived != null)
                             {
                                 if (_data[rd.Length - 1] == 6)
@@ -243,13 +265,14 @@ namespace PelnoBex
                                 str = str.Substring(0, str.IndexOf('\0'));
                             _barcode.Append(str);
 
-                            // When a carriage return character is seen, all the data in the string should equal a barcode and it
+                            // When a carriage return character is seen, all the data up to it should equal a barcode and it
                             // is relayed to the event handler.
-                            if (_barcode.ToString().EndsWith("\r"))
+                            int end;
+                            while ((end = _barcode.ToString().IndexOf('\r')) > -1)
                             {
                                 if (OnBarcodeReceived != null)
-                                    OnBarcodeReceived(this, new BarcodeEventArgs(_barcode.ToString()));
-                                _barcode.Clear();
+                                    OnBarcodeReceived(this, new BarcodeEventArgs(_barcode.ToString(0, end + 1)));
+                                _barcode.Remove(0, end + 1);
                             }
                         }
                     }
@@ -257,7 +280,8 @@ namespace PelnoBex
                 catch (Exception)
                 {
                     // Any read error, including the one caused by disposing the socket when
-                    // disconnecting, ends the loop without reporting it.
+                    // disconnecting, ends the loop and the link without reporting it.
+                    DisconnectFromDevice();
                     break;
                 }
             }
@@ -276,7 +300,8 @@ namespace PelnoBex
             // A null command throws here; an empty one is ignored.
             if (command.Equals(String.Empty))
                 return;
-            _commandQueue.Enqueue(command);
+            lock (_queueLock)
+                _commandQueue.Enqueue(command);
         }
 
         /// <summary>
@@ -287,6 +312,8 @@ namespace PelnoBex
             if (!_connected)
                 return;
             _connected = false;
+            // A command still awaiting its answer must not hold back the commands of the next connection.
+            _sending = false;
             // Disposing the socket makes the pending read and write fail, which stops both loops.
             _socket.Dispose();
             _socket = null;

@@ -47,6 +47,15 @@ namespace PelnoBex.Tests
                 var controller = await Connect();
                 controller.DisconnectFromDevice();
             }
+
+            // A reader that is off: the connect fails on the pool thread and leaves the controller disconnected.
+            var offline = new BluetoothController();
+            PairedDevice device;
+            using (NewReader())
+                device = (await offline.GetPairedDevices()).Single();
+            Assert.True(offline.ConnectToDevice(device));
+            Thread.Sleep(500);
+            Assert.False(offline.IsConnected());
         }
 
         [Fact]
@@ -60,6 +69,10 @@ namespace PelnoBex.Tests
                 reader.Scan("4006381333931");
                 Assert.Equal("4006381333931\r", Take(barcodes));
                 reader.Scan("12345");
+                Assert.Equal("12345\r", Take(barcodes));
+                // Two barcodes in one read are raised one by one.
+                reader.Scan("4006381333931\r12345");
+                Assert.Equal("4006381333931\r", Take(barcodes));
                 Assert.Equal("12345\r", Take(barcodes));
                 controller.DisconnectFromDevice();
             }
@@ -138,6 +151,12 @@ namespace PelnoBex.Tests
                 CommandStatusEventArgs status;
                 Assert.False(statuses.TryTake(out status, 500));
             }
+
+            // The reader closes the link.
+            var reader = NewReader();
+            var dropped = await Connect();
+            reader.Dispose();
+            Assert.True(SpinWait.SpinUntil(() => !dropped.IsConnected(), Timeout));
         }
 
         private static BarcodeReader NewReader()
