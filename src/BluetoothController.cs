@@ -93,13 +93,13 @@ namespace PelnoBex
                 // refilled by the next search.
                 return _pairedDevices;
             }
-            catch (Exception Ex)
+            catch (Exception ex)
             {
                 // Handle errors
-                if (Ex.HResult == -2147023729)
-                    throw new InvalidOperationException("Bluetooth is off.", Ex);
+                if (ex.HResult == -2147023729)
+                    throw new InvalidOperationException("Bluetooth is off.", ex);
                 else
-                    throw Ex;
+                    throw ex;
             }
         }
 
@@ -171,9 +171,9 @@ namespace PelnoBex
         private async void ReadThread(Object o)
         {
             // Each read holds at most 256 bytes; longer replies arrive over several reads and are
-            // joined in _barcode.
-            byte[] _data = new byte[256];
-            StringBuilder _barcode = new StringBuilder();
+            // joined in barcode.
+            byte[] data = new byte[256];
+            StringBuilder barcode = new StringBuilder();
             // Create socket and connect with the device
             _socket = new StreamSocket();
             PairedDevice pairedDevice = o as PairedDevice;
@@ -190,7 +190,7 @@ namespace PelnoBex
                 await _socket.OutputStream.WriteAsync(new byte[] { 27, (byte)'W', (byte)'C', 13 }.AsBuffer());
                 // One byte of the reply to the command-mode request is read and thrown away, so it
                 // does not show up as a barcode.
-                await _socket.InputStream.ReadAsync(_data.AsBuffer(), 1, InputStreamOptions.Partial);
+                await _socket.InputStream.ReadAsync(data.AsBuffer(), 1, InputStreamOptions.Partial);
             }
             catch (Exception)
             {
@@ -209,7 +209,7 @@ namespace PelnoBex
                 {
                     // With Partial the read returns whatever has arrived, so one barcode or reply
                     // can be split over several reads or share a read with other data.
-                    IBuffer rd = await _socket.InputStream.ReadAsync(_data.AsBuffer(), (uint)_data.Length, InputStreamOptions.Partial);
+                    IBuffer rd = await _socket.InputStream.ReadAsync(data.AsBuffer(), (uint)data.Length, InputStreamOptions.Partial);
                     // A read of no bytes means the reader closed the link.
                     if (rd.Length == 0)
                         throw new EndOfStreamException();
@@ -221,58 +221,58 @@ namespace PelnoBex
                         // ACK (6) or NAK (21) is checked only as the last byte of a read; if
                         // either arrives in the middle of a chunk it is not taken as the end of a
                         // reply.
-                        if (_data[rd.Length - 1] == 6 || _data[rd.Length - 1] == 21)
+                        if (data[rd.Length - 1] == 6 || data[rd.Length - 1] == 21)
                         {
                             string status = string.Empty;
                             if (rd.Length > 1)
-                                status = _barcode.ToString() + Encoding.UTF8.GetString(_data, 0, (int)rd.Length - 1);
+                                status = barcode.ToString() + Encoding.UTF8.GetString(data, 0, (int)rd.Length - 1);
                             else
-                                status = _barcode.ToString();
+                                status = barcode.ToString();
                             string command;
                             lock (_queueLock)
                                 command = _commandQueue.Dequeue();
                             if (OnCommandStatusReceived != null)
                             {
-                                if (_data[rd.Length - 1] == 6)
+                                if (data[rd.Length - 1] == 6)
                                     OnCommandStatusReceived(this, new CommandStatusEventArgs(true, command, status));
                                 else
                                     OnCommandStatusReceived(this, new CommandStatusEventArgs(false, command, status));
                             }
                             _sending = false;
-                            _barcode.Clear();
+                            barcode.Clear();
                         }
                         else
                         {
                             // While a command is pending, all incoming data is treated as part of
                             // its reply, including any barcode scanned during that time.
-                            string str = Encoding.UTF8.GetString(_data, 0, (int)rd.Length);
+                            string str = Encoding.UTF8.GetString(data, 0, (int)rd.Length);
                             if (!String.IsNullOrEmpty(str))
                             {
                                 // Everything from the first NUL onward is dropped, since bytes
                                 // after it are not part of the scanner's data.
                                 if (str.IndexOf('\0') > -1)
                                     str = str.Substring(0, str.IndexOf('\0'));
-                                _barcode.Append(str);
+                                barcode.Append(str);
                             }
                         }
                     }
                     else if (rd.Length > 0)
                     {
-                        string str = Encoding.UTF8.GetString(_data, 0, (int)rd.Length);
+                        string str = Encoding.UTF8.GetString(data, 0, (int)rd.Length);
                         if (!String.IsNullOrEmpty(str))
                         {
                             if (str.IndexOf('\0') > -1)
                                 str = str.Substring(0, str.IndexOf('\0'));
-                            _barcode.Append(str);
+                            barcode.Append(str);
 
                             // When a carriage return character is seen, all the data up to it should equal a barcode and it
                             // is relayed to the event handler.
                             int end;
-                            while ((end = _barcode.ToString().IndexOf('\r')) > -1)
+                            while ((end = barcode.ToString().IndexOf('\r')) > -1)
                             {
                                 if (OnBarcodeReceived != null)
-                                    OnBarcodeReceived(this, new BarcodeEventArgs(_barcode.ToString(0, end + 1)));
-                                _barcode.Remove(0, end + 1);
+                                    OnBarcodeReceived(this, new BarcodeEventArgs(barcode.ToString(0, end + 1)));
+                                barcode.Remove(0, end + 1);
                             }
                         }
                     }
