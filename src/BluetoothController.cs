@@ -223,7 +223,7 @@ namespace PelnoBex
                         // reply.
                         if (data[rd.Length - 1] == 6 || data[rd.Length - 1] == 21)
                         {
-                            string status = string.Empty;
+                            string status;
                             if (rd.Length > 1)
                                 status = barcode.ToString() + Encoding.UTF8.GetString(data, 0, (int)rd.Length - 1);
                             else
