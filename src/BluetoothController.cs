@@ -49,7 +49,7 @@ namespace PelnoBex
 
         #region Methods
         /// <summary>
-        /// The Constructor of the the BluetoothController class.  
+        /// The Constructor of the BluetoothController class.  
         /// The application needs to create a new BluetoothController
         /// every time the user launches the application.
         /// </summary>

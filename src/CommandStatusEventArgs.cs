@@ -24,7 +24,7 @@ namespace PelnoBex
         public string ReturnedData { get; private set; }
 
         /// <summary>
-        /// Constructor for the CommandSatusEventArgs class.
+        /// Constructor for the CommandStatusEventArgs class.
         /// </summary>
         /// <param name="status">
         /// True if the barcode reader acknowledges the command (i.e. it responds with ACK rather than NAK)
